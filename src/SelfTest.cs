@@ -1,4 +1,3 @@
-#pragma warning disable 0169
 using System;
 using System.IO;
 using System.Linq;
