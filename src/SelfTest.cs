@@ -19,8 +19,8 @@ public static class SelfTest {
     Engine.Install(dir,entries.ToArray(),bytes,log,-1);
     Assert(paths.All(File.Exists),"Prima installazione");
     var previous=new Dictionary<string,byte[]>(); foreach(string p in paths){ previous[p]=Encoding.UTF8.GetBytes("vecchia patch "+p); File.WriteAllBytes(p,previous[p]); }
-    bool first=false; try{ Engine.Install(dir,entries.ToArray(),bytes,log,2); }catch(IOException){ first=true; }
-    Assert(first && paths.All(p=>File.ReadAllBytes(p).SequenceEqual(previous[p])),"Rollback delle sostituzioni");
+    bool updateRollback=false; try{ Engine.Install(dir,entries.ToArray(),bytes,log,2); }catch(IOException){ updateRollback=true; }
+    Assert(updateRollback && paths.All(p=>File.ReadAllBytes(p).SequenceEqual(previous[p])),"Rollback delle sostituzioni");
     Engine.Install(dir,entries.ToArray(),bytes,log,-1);
     Assert(paths.All(p=>Engine.FileHash(p)==Engine.Hash(bytes[entries[paths.IndexOf(p)].episodio])),"Aggiornamento");
     Assert(Directory.GetFiles(Path.Combine(dir,"Backup-Traduzioni-MIS"),"*.ttarch",SearchOption.AllDirectories).Length==7,"Backup precedenti");
