@@ -128,10 +128,10 @@ public class InstallerForm : Form {
         root.Controls.Add(top,0,0);
         root.Controls.Add(new Label{Text="Tales of Monkey Island — Português do Brasil\r\nTradução não oficial de fãs · Cinco episódios",Dock=DockStyle.Fill,Font=new System.Drawing.Font("Segoe UI",11,System.Drawing.FontStyle.Bold)},0,1);
         root.Controls.Add(new Label{Text="Uma nova tripulação de palavras para a aventura de Guybrush!\r\nTradução e revisão dos textos: Porto Pirata Traduções.\r\nSelecione a pasta dos cinco episódios. As traduções anteriores terão uma cópia de segurança antes da substituição. Os arquivos originais serão preservados.",Dock=DockStyle.Fill},0,2);
-        var file=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,RowCount=1}; file.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100)); file.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,165));
+        var folder=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,RowCount=1}; folder.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100)); folder.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,165));
         path.Dock=DockStyle.Fill; path.AccessibleName="Pasta dos jogos"; path.Text = Directory.Exists(@"D:\Tales of Monkey Island") ? @"D:\Tales of Monkey Island" : "";
         browse.Text="Procurar…";browse.Dock=DockStyle.Fill;browse.Click+=delegate{using(var d=new FolderBrowserDialog{Description="Pasta que contém os cinco episódios",SelectedPath=path.Text,ShowNewFolderButton=false}){if(d.ShowDialog(this)==DialogResult.OK)path.Text=d.SelectedPath;}};
-        file.Controls.Add(path,0,0);file.Controls.Add(browse,1,0);root.Controls.Add(file,0,3);
+        folder.Controls.Add(path,0,0);folder.Controls.Add(browse,1,0);root.Controls.Add(folder,0,3);
         var actions=new FlowLayoutPanel{Dock=DockStyle.Fill,WrapContents=false};
         install.Text="Instalar / atualizar";install.Size=new System.Drawing.Size(210,46);install.Click+=Run;
         var close=new Button{Text="Fechar",Size=new System.Drawing.Size(145,46)};close.Click+=delegate{Close();};
